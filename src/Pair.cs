@@ -89,9 +89,8 @@ internal class Pair
             }
 
             var custom = pairing.Custom;
-            TypedEventHandler<DeviceInformationCustomPairing, DevicePairingRequestedEventArgs> handler = OnPairingRequested;
             // Must be attached before PairAsync, or the PIN request has no handler.
-            custom.PairingRequested += handler;
+            custom.PairingRequested += OnPairingRequested;
 
             var result = Wait(custom.PairAsync(DevicePairingKinds.ProvidePin, DevicePairingProtectionLevel.EncryptionAndAuthentication));
             Console.WriteLine("PAIR_RESULT=" + result.Status);
